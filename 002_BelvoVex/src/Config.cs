@@ -27,6 +27,9 @@ namespace BelvoVex
 
         public const string HelpUrl = "https://docs.iw4x.io/";
 
+        // The manual download page, offered when a package can't be downloaded.
+        public const string ManualPageUrl = "https://downloads.example/downloads/";
+
         /// <summary>
         /// Each source must be HTTPS (or loopback HTTP); the downloader rejects anything else
         /// before sending a request.
@@ -48,6 +51,10 @@ namespace BelvoVex
         /// verification information" error before any hashing.
         /// </summary>
         public static readonly string DlcSha256 = "1292baf2086c77a43be988b1353e1912792c2ae35865e6627f208f9c17ff0392";
+
+        public static readonly string[] DirectXZipSources = { DirectX.WebSetupUrl };
+        // The setup's SHA-256 isn't known here, so verification refuses it and the DirectX step is skipped.
+        public static readonly string DirectXZipExpectedSha256 = null;
 
         /// <summary>
         /// Top-level folders named here are meant to be left alone, so player data in them is kept

@@ -17,6 +17,7 @@ namespace BelvoVex
         /// </summary>
         public double Fraction = -1; // -1 = indeterminate
         public Status(string text, double fraction) { Text = text; Fraction = fraction; }
+        public static Status Of(string text, double fraction) { return new Status(text, fraction); }
     }
 
     // DirectX 9 runtime files IW4X needs; Missing() lists those not present in the
@@ -39,6 +40,9 @@ namespace BelvoVex
             // Returns an empty list when every needed file is present.
             return Needed.Where(n => !File.Exists(Path.Combine(dir, n))).ToList();
         }
+
+        // The needed files that are present.
+        public static List<string> Present() { return Needed.Except(Missing()).ToList(); }
 
         private static readonly string[] Needed = { "d3dx9_43.dll", "xinput1_3.dll" };
     }

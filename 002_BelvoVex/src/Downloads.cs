@@ -191,6 +191,40 @@ namespace BelvoVex
             }
         }
 
+        // Gets a package from the first of its sources that downloads and verifies; returns its
+        // path. When every source fails, the fallback is asked for a file (a null from it is an
+        // error); with no fallback the result is empty.
+        public static async Task<string[]> EnsurePackage(string[] sources, string expectedSha256, string dest, string what,
+            IProgress<Status> progress, Action<string> log, CancellationToken ct, Func<string, Task<string>> fallback = null)
+        {
+            // DownloadFile and VerifyPackage always report, so a missing progress gets one that
+            // does nothing.
+            if (progress == null) progress = new Progress<Status>();
+            UserFacingException last = null;
+            foreach (string source in sources)
+            {
+                try
+                {
+                    await DownloadFile(source, dest, what, progress, log, ct);
+                    try { await VerifyPackage(dest, expectedSha256, what, progress, ct); }
+                    // A bad file is removed, so the next source doesn't resume into it.
+                    catch (UserFacingException) { File.Delete(dest); throw; }
+                    return new[] { dest };
+                }
+                catch (OperationCanceledException) { throw; }
+                catch (Exception ex)
+                {
+                    last = ex as UserFacingException ?? last;
+                    log("Couldn't get the " + what + " from " + source + ": " + ex.Message);
+                }
+            }
+            if (fallback == null) return new string[0];
+            string path = await fallback(last == null ? null : last.ManualUrl);
+            if (path == null)
+                throw new UserFacingException("The " + what + " couldn't be downloaded. Get it from " + Config.ManualPageUrl, Config.ManualPageUrl);
+            return new[] { path };
+        }
+
         // Checks a downloaded file's SHA-256 against the expected value.
         public static async Task VerifyPackage(string path, string expectedSha256, string label,
             IProgress<Status> progress, CancellationToken ct)
@@ -281,6 +315,28 @@ namespace BelvoVex
                 throw new UserFacingException("The " + label + " download isn't a valid .zip or .7z file. "
                     + "Please download a fresh copy from downloads.example.", manualUrl);
             }
+        }
+    }
+
+    public enum ArchiveKind { Zip, SevenZip, Unknown }
+
+    public static class Archive
+    {
+        // Tells the format from the file's first bytes; a file too short or unreadable is Unknown.
+        public static ArchiveKind Detect(string path)
+        {
+            byte[] head = new byte[6];
+            try
+            {
+                using (FileStream file = File.OpenRead(path))
+                    if (file.Read(head, 0, head.Length) < 4) return ArchiveKind.Unknown;
+            }
+            catch { return ArchiveKind.Unknown; }
+            // "PK\x03\x04" starts a zip, "PK\x05\x06" an empty one.
+            if (head[0] == 'P' && head[1] == 'K' && ((head[2] == 3 && head[3] == 4) || (head[2] == 5 && head[3] == 6)))
+                return ArchiveKind.Zip;
+            if (head.SequenceEqual(new byte[] { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C })) return ArchiveKind.SevenZip;
+            return ArchiveKind.Unknown;
         }
     }
 

@@ -447,7 +447,7 @@ namespace BelvoVex
             lblStatus.ForeColor = TextC;
             // Progress<T> is created on the UI thread, so SetStatus runs there even when reports
             // come from Task.Run workers.
-            Progress<Status> progress = new Progress<Status>(SetStatus);
+            IProgress<Status> progress = new Progress<Status>(SetStatus);
             // Read the mode once before any await, because the radio buttons can't change the
             // meaning of an ongoing run.
             bool install = InstallMode;
@@ -480,7 +480,7 @@ namespace BelvoVex
                 try
                 {
                     // One download: the full package (game client + all the Zeal client stuff).
-                    string[] downloaded = await FetchPackage(Config.BaseZipSources, Config.BaseZipExpectedSha256, Path.Combine(tempDir, "base.zip"), "Zeal IW4X package", progress, ct);
+                    string[] downloaded = await FetchPackage(Config.BaseSources, Config.BaseSha256, Path.Combine(tempDir, "base.zip"), "Zeal IW4X package", progress, ct);
                     progress.Report(Status.Of("Installing IW4X client (unpacking the game)...", 0.44));
                     string baseZip = downloaded[0];
                     // Extraction is blocking work, so it runs on the thread pool. Its Log
@@ -492,7 +492,7 @@ namespace BelvoVex
                     if (chkDlc.Checked)
                     {
                         progress.Report(Status.Of("Adding DLC maps (this can take a few minutes)...", 0.82));
-                        string[] dlcDl = await FetchPackage(Config.DlcZipSources, Config.DlcZipExpectedSha256, Path.Combine(tempDir, "dlc.zip"), "DLC maps package", progress, ct);
+                        string[] dlcDl = await FetchPackage(Config.DlcSources, Config.DlcSha256, Path.Combine(tempDir, "dlc.zip"), "DLC maps package", progress, ct);
                         string dlcZip = dlcDl[0];
                         dlc = await Task.Run(() => Engine.SyncDlc(dlcZip, root, progress, Log, ct));
                     }
@@ -572,7 +572,7 @@ namespace BelvoVex
             return Downloader.EnsurePackage(sources, expectedSha256, dest, what, progress, Log, ct, prefer => WaitForBrowserDownload(prefer ?? page, what, expectedSha256, progress, ct));
         }
 
-        static string DownloadsFolder()
+        internal static string DownloadsFolder()
         {
             try
             {
@@ -659,7 +659,7 @@ namespace BelvoVex
         // Install the Microsoft DirectX runtime when d3d10/d3d11 are missing; nothing happens when it's already there.
         async Task EnsureDirectX(string tempDir, CancellationToken ct)
         {
-            List<string> already = IntroRunProbe.DirectXRuntimeFiles();
+            List<string> already = DirectX.Present();
             // Any DirectX runtime file reported here is taken as installed, and nothing is
             // downloaded.
             if (already.Count > 0) { Log("DirectX is already installed (" + string.Join(", ", already.ToArray()) + ") - nothing to do."); return; }
@@ -686,7 +686,7 @@ namespace BelvoVex
                 if (!x2.HasExited) { x2.Kill(); Log("DirectX installer timed out after 60 s - skipped."); return; }
                 x3 = x2.ExitCode;
             }
-            List<string> after = IntroRunProbe.DirectXRuntimeFiles();
+            List<string> after = DirectX.Present();
             if (after.Count > 0) Log("DirectX installed (" + string.Join(", ", after.ToArray()) + ").");
             else Log("DirectX package exit " + x3 + "; d3d10/d3d11 are still not present - if IW4X fails to start, rerun the installer or install DirectX from Microsoft.");
         }
@@ -737,6 +737,8 @@ namespace BelvoVex
             }
             try
             {
+                // The art packs come first; closing their window skips them, so it never blocks playing.
+                ArtPack.EnsureWithWindow(root, Log);
                 ProcessStartInfo psi = new ProcessStartInfo(exe);
                 psi.WorkingDirectory = root;
                 // Start it through the shell, with the game folder as the working directory, so
