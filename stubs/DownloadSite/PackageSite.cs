@@ -53,9 +53,9 @@ namespace BelvoVex
                     // The downloader only asks for "bytes=N-": the rest of the file from N.
                     string range = context.Request.Headers["Range"];
                     long from = range == null ? 0 : long.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
-                    if (from >= file.Length && range != null) { response.StatusCode = 416; return; }
                     if (range != null)
                     {
+                        if (from >= file.Length) { response.StatusCode = 416; return; }
                         response.StatusCode = 206;
                         response.AddHeader("Content-Range", "bytes " + from + "-" + (file.Length - 1) + "/" + file.Length);
                     }
