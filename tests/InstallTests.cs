@@ -25,6 +25,19 @@ namespace BelvoVex
         }
 
         [Fact]
+        public void AnInstallGoesOnWhenTheDirectXSetupCantStart()
+        {
+            string status = RunWithStandInPackages("rbInstall", Folder(), false, site =>
+            {
+                // A setup that isn't a program: starting it fails with a Windows error.
+                string setup = Path.Combine(site.Folder, "dxsetup.exe");
+                File.WriteAllBytes(setup, new byte[4096]);
+                StandInPackages.Point(site, "DirectXZipSources", "DirectXZipExpectedSha256", setup);
+            });
+            Assert.StartsWith("BelvoVex IW4X is ready.", status);
+        }
+
+        [Fact]
         public void RepairMendsTheGameThenGetsTheArtPacksAndStartsIt()
         {
             string game = Path.Combine(Folder(), "IW4X"), damaged = Path.Combine(game, "main", "iw_zeal_00.iwd");
@@ -39,12 +52,13 @@ namespace BelvoVex
 
         // Runs the installer window on the stand-in site's packages: the mode picked, the folder
         // typed in, DLC unchecked, then the Download / Update button. Returns the status line.
-        private string RunWithStandInPackages(string mode, string folder, bool launch)
+        private string RunWithStandInPackages(string mode, string folder, bool launch, Action<PackageSite> change = null)
         {
             string status = null;
             using (PackageSite site = new PackageSite(Folder()))
             {
                 StandInPackages.Make(site);
+                if (change != null) change(site);
                 Window.Drive(async form =>
                 {
                     Window.Field<RadioButton>(form, mode).Checked = true;

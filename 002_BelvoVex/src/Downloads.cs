@@ -175,10 +175,11 @@ namespace BelvoVex
                         }
                     }
                     catch (OperationCanceledException) { throw; }
+                    catch (UserFacingException) { throw; }
                     catch (Exception ex)
                     {
-                        // Cancellation has already been rethrown above, so only real failures
-                        // reach this count.
+                        // Cancellation and user-facing errors have already been rethrown above, so
+                        // only failed transfers reach this count.
                         if (attempt >= maxAttempts)
                             throw new UserFacingException(label + ": " + ex.Message);
                         log(label + " dropped the connection, retrying (" + attempt + " of " + maxAttempts + ")...");

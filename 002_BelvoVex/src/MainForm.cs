@@ -673,7 +673,7 @@ namespace BelvoVex
             ProcessStartInfo dx = new ProcessStartInfo(x11) { Arguments = "/S", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = false, WorkingDirectory = tempDir };
             Process x2 = null;
             try { x2 = Process.Start(dx); }
-            catch (System.ComponentModel.Win32Exception w) { if (w.NativeErrorCode == 1223) { Log("You declined the Microsoft admin prompt - skipped."); dx = null; } }
+            catch (System.ComponentModel.Win32Exception w) { if (w.NativeErrorCode == 1223) Log("You declined the Microsoft admin prompt - skipped."); else Log("The DirectX installer couldn't start (" + w.Message + ") - skipped."); dx = null; }
             if (dx == null) return;
             int x3 = 1;
             using (x2)

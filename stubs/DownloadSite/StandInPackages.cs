@@ -64,7 +64,7 @@ namespace BelvoVex
                 return BitConverter.ToString(sha.ComputeHash(file)).Replace("-", string.Empty).ToLowerInvariant();
         }
 
-        private static void Point(PackageSite site, string sources, string sha256, string path)
+        public static void Point(PackageSite site, string sources, string sha256, string path)
         {
             typeof(Config).GetField(sources).SetValue(null, new[] { site.Url + Path.GetFileName(path) });
             typeof(Config).GetField(sha256).SetValue(null, Sha256Of(path));
