@@ -300,8 +300,8 @@ namespace BelvoVex
                 btnGo.Text = "Update / repair";
                 // This moves a parent path down to the actual game root when one is found under
                 // it. The TextChanged handler then refreshes the hint.
-                string found0 = Engine.FindGameRoot(txtFolder.Text.Trim());
-                if (found0 != null) txtFolder.Text = found0;
+                string gameRoot = Engine.FindGameRoot(txtFolder.Text.Trim());
+                if (gameRoot != null) txtFolder.Text = gameRoot;
             }
             UpdateHint();
             // In update mode, auto-find the game if the folder isn't already the right one.
@@ -663,32 +663,32 @@ namespace BelvoVex
             // Any DirectX runtime file reported here is taken as installed, and nothing is
             // downloaded.
             if (already.Count > 0) { Log("DirectX is already installed (" + string.Join(", ", already.ToArray()) + ") - nothing to do."); return; }
-            string x11 = Path.Combine(tempDir, "dxsetup.exe");
+            string setup = Path.Combine(tempDir, "dxsetup.exe");
             Log("Fetching the Microsoft DirectX package (a normal Microsoft download, stored on this site for security - cached and reused)...");
-            await Downloader.EnsurePackage(Config.DirectXZipSources, Config.DirectXZipExpectedSha256, x11, "Microsoft DirectX package", null, Log, ct);
-            if (!File.Exists(x11)) { Log("Microsoft didn't provide the DirectX package - skipping."); return; }
+            await Downloader.EnsurePackage(Config.DirectXZipSources, Config.DirectXZipExpectedSha256, setup, "Microsoft DirectX package", null, Log, ct);
+            if (!File.Exists(setup)) { Log("Microsoft didn't provide the DirectX package - skipping."); return; }
             Log("Installing Microsoft DirectX (uninstall entry \"DirectX 9.29.1974.0 ReDist\")...");
             // The package is started with the shell and /S, so Windows can raise its own admin
             // prompt for it.
-            ProcessStartInfo dx = new ProcessStartInfo(x11) { Arguments = "/S", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = false, WorkingDirectory = tempDir };
-            Process x2 = null;
-            try { x2 = Process.Start(dx); }
+            ProcessStartInfo dx = new ProcessStartInfo(setup) { Arguments = "/S", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = false, WorkingDirectory = tempDir };
+            Process process = null;
+            try { process = Process.Start(dx); }
             catch (System.ComponentModel.Win32Exception w) { if (w.NativeErrorCode == 1223) Log("You declined the Microsoft admin prompt - skipped."); else Log("The DirectX installer couldn't start (" + w.Message + ") - skipped."); dx = null; }
             if (dx == null) return;
-            int x3 = 1;
-            using (x2)
+            int exitCode = 1;
+            using (process)
             {
-                DateTime x4 = DateTime.Now.AddSeconds(60);
+                DateTime deadline = DateTime.Now.AddSeconds(60);
                 // Poll every 400 ms for up to 60 s. Cancelling the run throws out of this wait.
-                while (DateTime.Now < x4 && !x2.HasExited) { await Task.Delay(400, ct); }
+                while (DateTime.Now < deadline && !process.HasExited) { await Task.Delay(400, ct); }
                 // A setup that hangs past the limit is killed and skipped, so the install still
                 // completes.
-                if (!x2.HasExited) { x2.Kill(); Log("DirectX installer timed out after 60 s - skipped."); return; }
-                x3 = x2.ExitCode;
+                if (!process.HasExited) { process.Kill(); Log("DirectX installer timed out after 60 s - skipped."); return; }
+                exitCode = process.ExitCode;
             }
             List<string> after = DirectX.Present();
             if (after.Count > 0) Log("DirectX installed (" + string.Join(", ", after.ToArray()) + ").");
-            else Log("DirectX package exit " + x3 + "; d3d10/d3d11 are still not present - if IW4X fails to start, rerun the installer or install DirectX from Microsoft.");
+            else Log("DirectX package exit " + exitCode + "; d3d10/d3d11 are still not present - if IW4X fails to start, rerun the installer or install DirectX from Microsoft.");
         }
 
         // Prompt if Smart App Control is ON, and show the exact manual steps (the game won't run otherwise).
