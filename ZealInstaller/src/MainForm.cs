@@ -314,11 +314,10 @@ namespace BelvoVex
         {
             finding = true;
             lblHint.Text = "Looking for an existing IW4X install..."; lblHint.ForeColor = Muted;
-            // This token is never cancelled, so the scan runs to completion.
-            CancellationTokenSource cts2 = new CancellationTokenSource();
+            // The scan is never cancelled, so it runs to completion.
             // The scan runs off the UI thread. The code after the await resumes on the UI thread,
             // so touching the controls there is fine.
-            List<string> found = await Task.Run(() => InstallFinder.Find(cts2.Token));
+            List<string> found = await Task.Run(() => InstallFinder.Find(CancellationToken.None));
             foundInstalls = found;
             finding = false;
             // Switch to Update mode only when an install was found, the form is still in Install
@@ -335,8 +334,7 @@ namespace BelvoVex
             finding = true;
             lblHint.Text = InstallMode ? "Looking for where IW4X is already installed..." : "Looking for an existing IW4X install...";
             lblHint.ForeColor = Muted;
-            CancellationTokenSource cts2 = new CancellationTokenSource();
-            List<string> found = await Task.Run(() => InstallFinder.Find(cts2.Token));
+            List<string> found = await Task.Run(() => InstallFinder.Find(CancellationToken.None));
             foundInstalls = found;
             finding = false;
             UseFound();
