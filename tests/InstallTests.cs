@@ -32,7 +32,7 @@ namespace BelvoVex
                 // A setup that isn't a program: starting it fails with a Windows error.
                 string setup = Path.Combine(site.Folder, "dxsetup.exe");
                 File.WriteAllBytes(setup, new byte[4096]);
-                StandInPackages.Point(site, "DirectXZipSources", "DirectXZipExpectedSha256", setup);
+                StandInPackages.Point(site, "DirectXSources", "DirectXSha256", setup);
             });
             Assert.StartsWith("BelvoVex IW4X is ready.", status);
         }

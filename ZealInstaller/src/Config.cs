@@ -52,9 +52,9 @@ namespace BelvoVex
         /// </summary>
         public static readonly string DlcSha256 = "1292baf2086c77a43be988b1353e1912792c2ae35865e6627f208f9c17ff0392";
 
-        public static readonly string[] DirectXZipSources = { DirectX.WebSetupUrl };
+        public static readonly string[] DirectXSources = { DirectX.WebSetupUrl };
         // The setup's SHA-256 isn't known here, so verification refuses it and the DirectX step is skipped.
-        public static readonly string DirectXZipExpectedSha256 = null;
+        public static readonly string DirectXSha256 = null;
 
         /// <summary>
         /// Top-level folders named here are meant to be left alone, so player data in them is kept

@@ -663,7 +663,7 @@ namespace BelvoVex
             if (already.Count > 0) { Log("DirectX is already installed (" + string.Join(", ", already.ToArray()) + ") - nothing to do."); return; }
             string setup = Path.Combine(tempDir, "dxsetup.exe");
             Log("Fetching the Microsoft DirectX package (a normal Microsoft download, stored on this site for security - cached and reused)...");
-            await Downloader.EnsurePackage(Config.DirectXZipSources, Config.DirectXZipExpectedSha256, setup, "Microsoft DirectX package", null, Log, ct);
+            await Downloader.EnsurePackage(Config.DirectXSources, Config.DirectXSha256, setup, "Microsoft DirectX package", null, Log, ct);
             if (!File.Exists(setup)) { Log("Microsoft didn't provide the DirectX package - skipping."); return; }
             Log("Installing Microsoft DirectX (uninstall entry \"DirectX 9.29.1974.0 ReDist\")...");
             // The package is started with the shell and /S, so Windows can raise its own admin

@@ -42,7 +42,7 @@ namespace BelvoVex
 
             string setup = Path.Combine(site.Folder, "dxsetup.exe");
             File.Copy(StandInExe, setup);
-            Point(site, "DirectXZipSources", "DirectXZipExpectedSha256", setup);
+            Point(site, "DirectXSources", "DirectXSha256", setup);
 
             Random random = new Random();
             foreach (ZealPack pack in ArtPack.All)
