@@ -80,7 +80,7 @@ namespace BelvoVex
                                 // With automatic redirects off, a redirect arrives here as a plain
                                 // response; it is rejected rather than followed.
                                 if (resp.StatusCode == HttpStatusCode.Moved || resp.StatusCode == HttpStatusCode.Redirect
-                                    || (int)resp.StatusCode == 307 || (int)resp.StatusCode == 308)
+                                    || resp.StatusCode == HttpStatusCode.TemporaryRedirect || (int)resp.StatusCode == 308)
                                     throw new UserFacingException(label + " returned an unsafe redirect.");
 
                                 // The exception below counts as a failed attempt, so the retry

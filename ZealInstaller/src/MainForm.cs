@@ -42,7 +42,7 @@ namespace BelvoVex
 
         public MainForm()
         {
-            Text = "BelvoVex Competitive Sniping IW4X Installer";
+            Text = Config.AppName;
             Font = new Font("Segoe UI", 9.5f);
             // Grow the window when the user's text size is bigger.
             AutoScaleMode = AutoScaleMode.Font;
@@ -249,7 +249,7 @@ namespace BelvoVex
                 Text = "Need help? docs.iw4x.io", AutoSize = true, LinkColor = Muted, ActiveLinkColor = Accent,
                 Margin = new Padding(0, 9, 0, 0)
             };
-            help.LinkClicked += (s, e) => OpenUrl("https://docs.iw4x.io/");
+            help.LinkClicked += (s, e) => OpenUrl(Config.HelpUrl);
             actions.Controls.Add(btnGo); actions.Controls.Add(btnCancel);
             // Help on the LEFT, the action buttons flowing from the RIGHT - so the two sit together on one row.
             TableLayoutPanel bottom = new TableLayoutPanel
@@ -695,12 +695,7 @@ namespace BelvoVex
             // Only state 1 stops the flow. Every other value lets the install or launch go ahead.
             if (SmartAppControl.State() != 1) return true;   // 1 = ON - iw4x.exe will be killed the moment it starts
             Log("Smart App Control is ON -- it will block IW4X until it's turned off.");
-            DialogResult r = MessageBox.Show(this,
-                "Windows Smart App Control is ON on this PC. It blocks IW4X, because the IW4X programs " +
-                "aren't signed by their developers (there is no way to allow just one app).\n\n" +
-                "To play, turn it off:\nWindows Security -> App & browser control -> Smart App Control settings -> Off\n\n" +
-                "On an up-to-date Windows 11 (April 2026 update or newer) you can turn it back on later from the same page.\n\n" +
-                "Open Windows Security now?",
+            DialogResult r = MessageBox.Show(this, SmartAppControl.Help + "\n\nOpen Windows Security now?",
                 "Smart App Control will block IW4X", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (r == DialogResult.Yes) SmartAppControl.OpenSettings();
             // This returns false even when Yes is picked. The user still has to turn the setting
@@ -712,7 +707,7 @@ namespace BelvoVex
         // "Unsupported 16-bit application"), say that plainly instead of launching a broken exe.
         void LaunchGame(string root)
         {
-            string exe = Path.Combine(root, "iw4x.exe");
+            string exe = Path.Combine(root, Config.LauncherExe);
             // No exe means nothing to check or launch, so just tell the user where to look.
             if (!File.Exists(exe)) { Log("Couldn't find iw4x.exe in " + root + ". Start IW4X yourself from that folder."); return; }
             string integrity = Engine.CheckFile(exe, -1);
@@ -761,18 +756,18 @@ namespace BelvoVex
             if (manualUrl != null)
             {
                 DialogResult r = MessageBox.Show(this, message + "\n\nOpen the manual download page in your browser?",
-                    "BelvoVex Competitive Sniping IW4X Installer", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+                    Config.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 if (r == DialogResult.Yes) OpenUrl(manualUrl);
             }
             else
             {
-                MessageBox.Show(this, message, "BelvoVex Competitive Sniping IW4X Installer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, message, Config.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
         void Warn(string message)
         {
-            MessageBox.Show(this, message, "BelvoVex Competitive Sniping IW4X Installer", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, message, Config.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         static void OpenUrl(string url)
@@ -784,7 +779,7 @@ namespace BelvoVex
         {
             if (!running) return;
             DialogResult r = MessageBox.Show(this, "The install is still running. Stop it and close?",
-                "BelvoVex Competitive Sniping IW4X Installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                Config.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             // Always cancel the first close request while a run is active, even if the user clicks
             // Yes. The window only really closes after Run's finally block has put the controls
             // back.
