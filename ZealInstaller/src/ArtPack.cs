@@ -26,7 +26,7 @@ namespace BelvoVex
           this.what = what; this.stampFile = stampFile; }
 
         private string Target(string root) { return Path.Combine(Path.Combine(root, "userraw"), FileName); }
-        private string Stamp(string root) { return Path.Combine(Path.Combine(Path.Combine(root, ".zeal-update"), stampFile)); }
+        private string Stamp(string root) { return Path.Combine(Path.Combine(root, ".zeal-update"), stampFile); }
         /// <summary>
         /// The stamp ties the hash to the file's length and last-write ticks, so a file that is
         /// replaced or touched after it was verified no longer matches and is checked again.
