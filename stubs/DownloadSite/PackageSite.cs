@@ -37,7 +37,7 @@ namespace BelvoVex
                 // GetContextAsync throws once the listener is closed.
                 try { context = await listener.GetContextAsync(); }
                 catch (Exception) { return; }
-                Task answer = Task.Run(() => Answer(context));
+                _ = Task.Run(() => Answer(context));
             }
         }
 
